@@ -29,7 +29,7 @@ namespace TootForTat
             NetChannel.Register("Haunt", OnHauntRequest);
             NetChannel.Register(SpawnDown, (sender, r) =>
             {
-                if (sender == NetworkManager.ServerClientId) TrumpetSpawner.Spawn(TrumpetSpawn.Read(r), suppressEnemies: false);
+                if (sender == NetworkManager.ServerClientId) TrumpetSpawner.Spawn(TrumpetSpawn.Read(r), isOrigin: false);
             });
             NetChannel.Register(EventDown, (sender, r) =>
             {
@@ -83,9 +83,8 @@ namespace TootForTat
             }
             foreach (TrumpetSpawn s in spawns)
             {
-                // The owner spawns with enemies suppressed, while relayed copies on other machines
-                // pass false.
-                TrumpetSpawner.Spawn(s, suppressEnemies: true);
+                // The owner's own spawn is the origin; the copies relayed to other machines are not.
+                TrumpetSpawner.Spawn(s, isOrigin: true);
                 // The host relays this to all except the sender, so the owner never gets its own
                 // trumpet back to spawn twice. The foreach variable is new on each pass, so each
                 // lambda writes its own spawn.

@@ -99,7 +99,7 @@ internal static class DebugKeys
         float scale = big ? Plugin.Cfg.KillTrumpetScale.Value : Plugin.Cfg.TrumpetScale.Value;
 
         var tb = TrumpetFactory.Create(pos, Quaternion.LookRotation(head.position - pos), scale,
-            ship: TrumpetFactory.MovingParentFor(local));
+            parent: TrumpetFactory.MovingParentFor(local));
         if (tb == null) return;
 
         tb.FaceTarget = head;
@@ -142,7 +142,7 @@ internal static class DebugKeys
         // The trumpet points along that sideways axis, so it lies across the line of sight rather
         // than facing the player.
         _showcase = TrumpetFactory.Create(pos, Quaternion.LookRotation(left, Vector3.up), scale,
-            ship: TrumpetFactory.MovingParentFor(local));
+            parent: TrumpetFactory.MovingParentFor(local));
         if (_showcase == null) return;
 
         _showcase.StartCoroutine(_showcase.LoopBlast(2f));

@@ -156,7 +156,7 @@ namespace TootForTat.Trumpet
             _baseRotation = transform.localRotation;
         }
 
-        public void PlayClip(AudioClip clip, float pitch, float volume)
+        public void PlayClip(AudioClip clip, float pitch, float volume = 1f)
         {
             if (clip == null) return;
             if (_fx == null) _fx = MakeSource(3f, 50f, SoundBank.Mixer);
@@ -396,8 +396,11 @@ namespace TootForTat.Trumpet
             _scaleFactor = 1f;
         }
 
-        public IEnumerator ShrinkOut(float duration, bool destroy = true)
+        public IEnumerator ShrinkOut(float duration, bool destroy = true, bool silent = false)
         {
+            // Unless told to go quietly, it toots the clown horn as it starts to shrink.
+            var toot = SoundBank.ClownToot;
+            if (!silent && toot != null) PlayClip(toot.clip, toot.RandomPitch(_rng));
             float start = _scaleFactor;
             for (float t = 0f; t < duration; t += Time.deltaTime)
             {
