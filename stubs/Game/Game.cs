@@ -11,7 +11,6 @@ using GameNetcodeStuff;
 using StandIn;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Audio;
 
 public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast }
 
@@ -148,6 +147,12 @@ public class DeadBodyInfo : MonoBehaviour
     public bool overrideSpawnPosition;
     public bool bodyBleedingHeavily;
     bool serverSyncedPositionWithClients;
+
+    /// <summary>A carried body goes where its carrier goes.</summary>
+    void Update()
+    {
+        if (attachedTo != null) transform.position = attachedTo.position + Vector3.up;
+    }
 
     /// <summary>A detached head flies off with the body's head velocity.</summary>
     void Start()
