@@ -25,11 +25,11 @@ namespace TootForTat.Tests
         public readonly Game Game;
 
         /// <summary>settings: "Section.Key = value" lines for the .cfg of a new game folder.</summary>
-        public TestGame(string settings = "", string dir = null)
+        public TestGame(string settings = "", string dir = null, int hostPort = 0)
         {
             Dir = dir ?? Folder.New(settings);
             Engine.Log = line => { lock (_log) _log.AppendLine(line); };
-            Game = new Game(Dir);
+            Game = new Game(Dir, hostPort);
         }
 
         public string Log => _log.ToString();
@@ -76,6 +76,15 @@ namespace TootForTat.Tests
             foreach (string name in Installed.SelectMany(n => new[] { n + ".dll", n + ".deps.json", n + ".runtimeconfig.json" }))
                 if (File.Exists(Path.Combine(AppContext.BaseDirectory, name))) File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(dir, name));
             return dir;
+        }
+
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public static Process Start(string installDir, string gameDir, string script, params string[] args)
