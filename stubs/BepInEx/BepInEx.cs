@@ -58,7 +58,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {
@@ -66,10 +66,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Engine.Log($"[{level,-7}:{SourceName}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

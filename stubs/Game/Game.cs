@@ -62,17 +62,15 @@ public class GameNetworkManager : MonoBehaviour
 public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance { get; private set; }
-    public bool shaking;
 
     void Awake() => Instance = this;
 
-    public void ShakeCamera(ScreenShakeType shakeType)
-    {
-        shaking = true;
-        Engine.Log($"[HUD] Camera shake: {shakeType}");
-    }
+    public void ShakeCamera(ScreenShakeType shakeType) => Engine.Log($"[HUD] Camera shake: {shakeType}");
 
-    public void StopShakingCamera() => shaking = false;
+    /// <summary>A shake stops by itself in this stand-in.</summary>
+    public void StopShakingCamera()
+    {
+    }
 }
 
 public class RoundManager : NetworkBehaviour

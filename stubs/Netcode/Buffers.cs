@@ -43,10 +43,8 @@ namespace Unity.Netcode
 
         public void WriteValueSafe(byte value) => Put(new[] { value });
         public void WriteValueSafe(bool value) => Put(new[] { (byte)(value ? 1 : 0) });
-        public void WriteValueSafe(short value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(int value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(uint value) => Put(BitConverter.GetBytes(value));
-        public void WriteValueSafe(ulong value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(float value) => Put(BitConverter.GetBytes(value));
 
         public void WriteValueSafe(Vector3 value)
@@ -112,10 +110,8 @@ namespace Unity.Netcode
 
         public void ReadValueSafe(out byte value) => value = Take(1)[0];
         public void ReadValueSafe(out bool value) => value = Take(1)[0] != 0;
-        public void ReadValueSafe(out short value) => value = BitConverter.ToInt16(Take(2), 0);
         public void ReadValueSafe(out int value) => value = BitConverter.ToInt32(Take(4), 0);
         public void ReadValueSafe(out uint value) => value = BitConverter.ToUInt32(Take(4), 0);
-        public void ReadValueSafe(out ulong value) => value = BitConverter.ToUInt64(Take(8), 0);
         public void ReadValueSafe(out float value) => value = BitConverter.ToSingle(Take(4), 0);
 
         public void ReadValueSafe(out Vector3 value)

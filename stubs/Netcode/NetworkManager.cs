@@ -56,8 +56,6 @@ namespace Unity.Netcode
 
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? _clients.Keys.Prepend(ServerClientId).ToList() : new List<ulong>();
@@ -83,7 +81,7 @@ namespace Unity.Netcode
         /// <summary>Runs as the host; with a port, other machines can connect on 127.0.0.1:port.</summary>
         public void StartHost(int port = 0)
         {
-            IsServer = IsClient = true;
+            IsServer = true;
             LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             if (port <= 0) return;
@@ -106,7 +104,6 @@ namespace Unity.Netcode
         /// <summary>Joins the host on 127.0.0.1:port and waits until it has given this machine its id.</summary>
         public void StartClient(int port)
         {
-            IsClient = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             _server = Open(new TcpClient("127.0.0.1", port), ServerClientId);
             DateTime giveUp = DateTime.UtcNow.AddSeconds(10);
@@ -196,17 +193,13 @@ namespace Unity.Netcode
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
     }
 
     public class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned { get; private set; }
-
         public void Spawn(bool destroyWithScene = false)
         {
-            IsSpawned = true;
             Engine.Log($"[Net] Spawned network object {name} at {transform.position}");
         }
     }

@@ -248,7 +248,7 @@ namespace StandIn
             for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
-                    bool serialized = (f.IsPublic && !f.IsInitOnly && !f.IsNotSerialized) || f.IsDefined(typeof(SerializeField));
+                    bool serialized = (f.IsPublic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute))) || f.IsDefined(typeof(SerializeField));
                     if (serialized) f.SetValue(to, Remap(f.GetValue(from), map));
                 }
         }

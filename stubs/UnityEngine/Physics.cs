@@ -16,7 +16,6 @@ namespace UnityEngine
         public float distance;
         public Vector3 point;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component

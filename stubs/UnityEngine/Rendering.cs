@@ -23,7 +23,6 @@ namespace UnityEngine
         public Mesh() { name = ""; }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals => (Vector3[])_normals.Clone();
         public void SetVertices(List<Vector3> v) => _vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => _normals = n.ToArray();
 
