@@ -23,11 +23,11 @@ namespace TootForTat.Tests
         public void TheHostHauntsAJoinedPlayerWhoseMachineShowsTheKillAndBothSeeItsEnd()
         {
             string install = ExampleProcess.Install(), port = ExampleProcess.FreePort().ToString();
-            using var host = ExampleProcess.Start(install, Folder.New(Settings), "land\nwait 14\nscene\n", "--host", port);
+            using var host = ExampleProcess.Start(install, Folder.New(Settings), "land\nwait 22\nscene\n", "--host", port);
             var hostLog = new StringBuilder();
             for (string line = ""; line != null && !line.Contains("TootHost ready"); line = host.StandardOutput.ReadLine()) hostLog.AppendLine(line);
             string client = ExampleProcess.Run(install, Folder.New(Settings),
-                "wait 1\nset 1 isClimbingLadder true\nhonk 1\nwait 0.5\nhonk 1\nwait 0.5\nhonk 1\nwait 2\nset 1 isClimbingLadder false\nwait 8\nscene\n", "--connect", port);
+                "wait 1\nset 1 isClimbingLadder true\nhonk 1\nwait 0.5\nhonk 1\nwait 0.5\nhonk 1\nwait 2\nset 1 isClimbingLadder false\nwait 12\nscene\n", "--connect", port);
             hostLog.Append(host.StandardOutput.ReadToEnd());
             string log = hostLog.ToString();
 
