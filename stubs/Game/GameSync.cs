@@ -209,6 +209,8 @@ namespace StandIn
 
         void LateUpdate()
         {
+            // Alone there is nobody to tell; a machine that joins is sent every pose afresh.
+            if (Nm.IsServer && Nm.ConnectedClientsIds.Count == 1) return;
             foreach (int slot in _owned)
             {
                 PlayerControllerB p = Players[slot];
@@ -241,6 +243,7 @@ namespace StandIn
         static void OnClientConnected(ulong id)
         {
             TakeSlot((int)id, false);
+            _instance._sentPose.Clear();
             Broadcast(Joined, w => w.WriteValueSafe((int)id), id);
             var state = new FastBufferWriter(256, Allocator.Temp, 4096);
             StartOfRound sor = StartOfRound.Instance;
