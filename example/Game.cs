@@ -184,7 +184,8 @@ namespace Example
             Say($"{made.Count} object(s) of the plugin:");
             foreach (GameObject o in made)
             {
-                object blasting = o.GetComponent<MonoBehaviour>()?.GetType().GetProperty("IsBlasting")?.GetValue(o.GetComponent<MonoBehaviour>());
+                MonoBehaviour b = o.GetComponent<MonoBehaviour>();
+                object blasting = b?.GetType().GetProperty("IsBlasting")?.GetValue(b);
                 Transform parent = o.transform.parent;
                 Engine.Log($"  {o.name} at {o.transform.position} scale {o.transform.lossyScale} parent {(parent != null ? parent.name : "-")}"
                            + (blasting is true ? " BLASTING" : ""));

@@ -96,7 +96,11 @@ namespace BepInEx.Configuration
         readonly ConfigFile _file;
         T _value;
 
-        internal ConfigEntry(ConfigFile file) { _file = file; }
+        internal ConfigEntry(ConfigFile file, T defaultValue)
+        {
+            _file = file;
+            _value = defaultValue;
+        }
 
         public event EventHandler SettingChanged;
         internal override Type SettingType => typeof(T);
@@ -154,8 +158,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this) { section = section, key = key, description = description, defaultValue = defaultValue };
-            entry.SetSerialized(ConfigEntryBase.Serialize(defaultValue));
+            var entry = new ConfigEntry<T>(this, defaultValue) { section = section, key = key, description = description, defaultValue = defaultValue };
             if (_fromFile.TryGetValue((section, key), out string text)) entry.SetSerialized(text);
             _entries.Add(entry);
             Save();
