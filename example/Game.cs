@@ -83,7 +83,7 @@ namespace Example
             {
                 return Run(w.Select(s => s.ToLowerInvariant()).ToArray(), w);
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is InvalidCastException)
             {
                 Say($"Could not do '{line.Trim()}': {e.Message}");
                 return true;
