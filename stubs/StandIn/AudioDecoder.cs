@@ -49,7 +49,7 @@ namespace StandIn
             return clip;
         }
 
-        /// <summary>RIFF WAVE with PCM samples of 8, 16, 24 or 32 bits, or 32-bit floats.</summary>
+        /// <summary>RIFF WAVE, plain or extensible, with PCM samples of 8, 16, 24 or 32 bits, or 32-bit floats.</summary>
         static AudioClip Wav(string name, Stream stream)
         {
             var r = new BinaryReader(stream);
@@ -70,6 +70,12 @@ namespace StandIn
                     r.ReadInt32();
                     r.ReadInt16();
                     bits = r.ReadInt16();
+                    // Extensible (0xFFFE): after cbSize, valid bits and channel mask, the sub-format GUID starts with the real code.
+                    if (format == -2)
+                    {
+                        r.ReadBytes(8);
+                        format = r.ReadInt16();
+                    }
                 }
                 else if (id == "data")
                 {
