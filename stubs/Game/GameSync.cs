@@ -1,7 +1,7 @@
 /*
  * Stand-in for what the game's own RPCs carry between machines: each player's pose and flags from
  * the machine that owns the player, deaths (each machine marks the player dead and spawns the
- * body), honks (each machine runs ItemActivate), players joining, and the ship's landing and
+ * body), honks (each machine runs ItemActivate), players joining and leaving, the ship's landing and
  * leaving from the host. A client sends to the host, which applies a message and passes it on to
  * the other clients. The host owns its own player and the players without the plugin.
  */
@@ -18,7 +18,7 @@ namespace StandIn
 {
     public sealed class GameSync : MonoBehaviour
     {
-        const string State = "Game.State", Pose = "Game.Pose", Death = "Game.Death", Honked = "Game.Honk", Joined = "Game.Join", Ship = "Game.Ship";
+        const string State = "Game.State", Pose = "Game.Pose", Death = "Game.Death", Honked = "Game.Honk", Joined = "Game.Join", Left = "Game.Left", Ship = "Game.Ship";
 
         /// <summary>The player flags that travel with the pose, in a fixed order.</summary>
         static readonly FieldInfo[] Flags = typeof(PlayerControllerB).GetFields()
@@ -48,6 +48,7 @@ namespace StandIn
             Register();
             Nm.ClientIdForNewConnection = () => (ulong)Array.FindIndex(Players, p => !p.isPlayerControlled && !p.isPlayerDead);
             Nm.OnClientConnectedCallback += OnClientConnected;
+            Nm.OnClientDisconnectCallback += OnClientDisconnected;
             GameNetworkManager.Instance.isHostingGame = true;
             TakeSlot(0, true);
         }
@@ -83,6 +84,11 @@ namespace StandIn
             {
                 r.ReadValueSafe(out int slot);
                 TakeSlot(slot, false);
+            });
+            On(Left, r =>
+            {
+                r.ReadValueSafe(out int slot);
+                FreeSlot(slot);
             });
             On(Ship, r =>
             {
@@ -132,6 +138,13 @@ namespace StandIn
                 _instance._owned.Add(slot);
             }
             Engine.Log($"[Game] {p.playerUsername} is in slot {slot}{(local ? " (this machine)" : "")}.");
+        }
+
+        /// <summary>The player of a machine that left: the slot is free for the next one that joins.</summary>
+        static void FreeSlot(int slot)
+        {
+            Players[slot].isPlayerControlled = false;
+            Engine.Log($"[Game] {Players[slot].playerUsername} has left.");
         }
 
         // ------------------------------------------------------------------ what the commands do
@@ -254,6 +267,12 @@ namespace StandIn
                 state.WriteValueSafe(p.isPlayerDead);
             }
             Nm.CustomMessagingManager.SendNamedMessage(State, id, state);
+        }
+
+        static void OnClientDisconnected(ulong id)
+        {
+            FreeSlot((int)id);
+            Broadcast(Left, w => w.WriteValueSafe((int)id));
         }
 
         /// <summary>Applies a message from another machine and, on the host, passes it on to the other clients.</summary>

@@ -60,6 +60,7 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? _clients.Keys.Prepend(ServerClientId).ToList() : new List<ulong>();
         public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
 
         /// <summary>The host's choice of id for a machine that connects; else the next unused one.</summary>
         public Func<ulong> ClientIdForNewConnection;
@@ -140,7 +141,7 @@ namespace Unity.Netcode
                         _inbox.Enqueue(() => Deliver(peer, name, data));
                     }
                 }
-                catch (Exception) { _inbox.Enqueue(() => _clients.Remove(peer.id)); }
+                catch (Exception) { _inbox.Enqueue(() => Drop(peer)); }
             }) { IsBackground = true }.Start();
             return peer;
         }
@@ -152,6 +153,14 @@ namespace Unity.Netcode
             _clients[id] = peer;
             Write(peer, Hello, BitConverter.GetBytes(id));
             OnClientConnectedCallback?.Invoke(id);
+        }
+
+        /// <summary>A connection that ended: the host forgets the client and tells the game.</summary>
+        void Drop(Peer peer)
+        {
+            if (_clients.GetValueOrDefault(peer.id) != peer) return;
+            _clients.Remove(peer.id);
+            OnClientDisconnectCallback?.Invoke(peer.id);
         }
 
         void Deliver(Peer from, string name, byte[] data)
@@ -181,7 +190,7 @@ namespace Unity.Netcode
                 peer.writer.Write(data);
                 peer.writer.Flush();
             }
-            catch (IOException) { _clients.Remove(peer.id); }
+            catch (IOException) { _inbox.Enqueue(() => Drop(peer)); }
         }
 
         /// <summary>Takes in the messages received since the last frame.</summary>
