@@ -203,6 +203,8 @@ namespace TootForTat.Trumpet
                 if (dir.sqrMagnitude > 1e-4f)
                 {
                     var want = Quaternion.LookRotation(dir, Vector3.up);
+                    // In local pose _baseRotation is parent-relative, so the world look turns into it.
+                    if (_localPose && transform.parent != null) want = Quaternion.Inverse(transform.parent.rotation) * want;
                     _baseRotation = FaceSpeed <= 0f
                         ? want
                         : Quaternion.Slerp(_baseRotation, want, 1f - Mathf.Exp(-FaceSpeed * dt));
