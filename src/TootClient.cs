@@ -26,7 +26,7 @@ namespace TootForTat
 
         private void Start()
         {
-            NetChannel.Register("Haunt", OnHauntRequest);
+            NetChannel.Register(HauntDirector.HauntMessage, OnHauntRequest);
             NetChannel.Register(SpawnDown, (sender, r) =>
             {
                 if (sender == NetworkManager.ServerClientId) TrumpetSpawner.Spawn(TrumpetSpawn.Read(r), isOrigin: false);

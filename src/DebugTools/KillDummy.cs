@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
 using TootForTat.Haunting;
+using TootForTat.Patches;
 using TootForTat.Trumpet;
 using UnityEngine;
 
@@ -53,7 +54,7 @@ namespace TootForTat.DebugTools
         {
             var sor = StartOfRound.Instance;
             // Index 2 is required; with fewer than three prefabs the toggle silently does nothing.
-            if (sor.playerRagdolls.Count <= 2) return;
+            if (sor.playerRagdolls.Count <= DeadBodyPatch.SpringRagdoll) return;
             int mask = sor.collidersAndRoomMaskAndDefault;
 
             // Four metres ahead along the player's flat gaze, dropped onto the floor.
@@ -75,7 +76,7 @@ namespace TootForTat.DebugTools
             _root.transform.SetPositionAndRotation(feet, Quaternion.LookRotation(right));
 
             // The third ragdoll prefab, spawned a little above the floor.
-            var go = Object.Instantiate(sor.playerRagdolls[2], feet + Vector3.up * 1.32f, _root.transform.rotation, _root.transform);
+            var go = Object.Instantiate(sor.playerRagdolls[DeadBodyPatch.SpringRagdoll], feet + Vector3.up * 1.32f, _root.transform.rotation, _root.transform);
             _body = go.GetComponent<DeadBodyInfo>();
             if (_body == null) { Cleanup(); return; }
             _body.overrideSpawnPosition = true;
@@ -121,7 +122,7 @@ namespace TootForTat.DebugTools
             var size = Plugin.Cfg.KillTrumpetScale.Value;
             // Of the result, Pos sets the trumpet's position, Fit scales the configured size,
             // Length becomes LengthFactor and Dist is only logged.
-            var placement = TrumpetSpace.Fit(headPoint.position, _root.transform.forward, 3.5f, 1.3f, size, 0.3f, true);
+            var placement = TrumpetSpace.Fit(headPoint.position, _root.transform.forward, KillSequence.Distance, KillSequence.MinDistance, size, KillSequence.MinLength, true);
             // The rotation points the trumpet from its placed position toward the head point.
             _trumpet = TrumpetFactory.Create(placement.Pos, Quaternion.LookRotation(headPoint.position - placement.Pos), size * placement.Fit, TrumpetFactory.MovingParentFor(local));
             if (_trumpet == null) { Cleanup(); return; }

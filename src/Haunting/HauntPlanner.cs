@@ -103,10 +103,10 @@ namespace TootForTat.Haunting
                     {
                         // Preferably a little off to one side of the view; failing that, anywhere around them
                         // if that fits clearly better.
-                        var pl = Spot(head, rng, 0f, 25f, 3.5f, 3.5f, 1.3f, scale, 0f, 0.30f, blastsOnHead: true);
+                        var pl = Spot(head, rng, 0f, 25f, KillSequence.Distance, KillSequence.Distance, KillSequence.MinDistance, scale, 0f, KillSequence.MinLength, blastsOnHead: true);
                         if (pl.Fit < 1f || pl.Length < 1f)
                         {
-                            var wide = Spot(head, rng, 0f, 180f, 3.5f, 3.5f, 1.3f, scale, 0f, 0.30f, blastsOnHead: true);
+                            var wide = Spot(head, rng, 0f, 180f, KillSequence.Distance, KillSequence.Distance, KillSequence.MinDistance, scale, 0f, KillSequence.MinLength, blastsOnHead: true);
                             if (wide.Score > pl.Score + 0.5f) pl = wide;
                         }
                         // The kill is declined when the best fit is under 0.6.

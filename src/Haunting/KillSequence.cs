@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using TootForTat.Trumpet;
 using TootForTat.Net;
+using TootForTat.Patches;
 using UnityEngine;
 
 namespace TootForTat.Haunting;
@@ -356,7 +357,7 @@ internal sealed class PlayerVictim : KillVictim
         VictimLock.Release();
         if (IsDead) return;
 
-        Target.KillPlayer(bodyVelocity, true, CauseOfDeath.Blast, 2);
+        Target.KillPlayer(bodyVelocity, true, CauseOfDeath.Blast, DeadBodyPatch.SpringRagdoll);
         if (!IsDead)
         {
             // The game would not allow it; a body is not left where it is not earned.

@@ -287,11 +287,11 @@ namespace TootForTat.Trumpet
                     var forward = toEnd / dist;
                     // Casts from the holder along the line to the horn, reaching past its far end
                     // plus a 0.2 margin.
-                    float free = TrumpetSpace.Free(holder, forward, dist + length + 0.2f, radius);
+                    float free = TrumpetSpace.Free(holder, forward, dist + length + TrumpetSpace.Margin, radius);
                     // Leaves 0.2 plus 30% of the length beyond the horn's position. With free 2
                     // and length 1, safe is 1.5, so a horn at 1.8 is pulled in to 1.5, and want
                     // becomes (2 - 0.2 - 1.5) / 1 = 0.3.
-                    float safe = free - 0.2f - length * 0.3f;
+                    float safe = free - TrumpetSpace.Margin - length * 0.3f;
                     if (safe < dist)
                     {
                         // Never pulled closer than MinFollowDistance, even when the wall is
@@ -300,7 +300,7 @@ namespace TootForTat.Trumpet
                         transform.position = holder + forward * dist;
                     }
                     // The fraction of the horn's length that fits beyond its position.
-                    want = (free - 0.2f - dist) / length;
+                    want = (free - TrumpetSpace.Margin - dist) / length;
                 }
                 else
                 {
@@ -309,8 +309,8 @@ namespace TootForTat.Trumpet
                     // The sweep starts ahead of the bell, by half the holder distance up to 0.5,
                     // and casts back along the body.
                     float holderBlock = Mathf.Min(0.5f, dist * 0.5f);
-                    want = (TrumpetSpace.Free(transform.position + forward * holderBlock, -forward, holderBlock + length + 0.2f, radius)
-                            - holderBlock - 0.2f) / length;
+                    want = (TrumpetSpace.Free(transform.position + forward * holderBlock, -forward, holderBlock + length + TrumpetSpace.Margin, radius)
+                            - holderBlock - TrumpetSpace.Margin) / length;
                 }
             }
             else
@@ -320,8 +320,8 @@ namespace TootForTat.Trumpet
                 // length minus that 0.5 and the 0.2 margin is the room for the horn, and dividing
                 // by length gives the fraction that fits.
                 float holderBlock = Mathf.Min(0.5f, Vector3.Distance(transform.position, holder) * 0.5f);
-                want = (TrumpetSpace.Free(transform.position + forward * holderBlock, -forward, holderBlock + length + 0.2f, radius)
-                        - holderBlock - 0.2f) / length;
+                want = (TrumpetSpace.Free(transform.position + forward * holderBlock, -forward, holderBlock + length + TrumpetSpace.Margin, radius)
+                        - holderBlock - TrumpetSpace.Margin) / length;
             }
             // At least 30% of the length is always kept.
             want = Mathf.Clamp(want, 0.3f, 1f);

@@ -21,7 +21,7 @@ namespace TootForTat.Trumpet
         /// </summary>
         public const float MinFit = 0.3f;
 
-        private static float Bell => 0.13f;
+        private static float Bell => TrumpetDeformer.BellStartFraction;
         /// <summary>
         /// Negative settings count as 0. Bell plus 0.87 is 1, so RestLength at factor 1 is
         /// ModelLength times scale. With ModelLength 0.58, scale 1 and a setting of 0.5, Stretch is
