@@ -167,8 +167,8 @@ namespace TootForTat.Haunting
             var options = new List<Option>(24);
             for (int i = 0; i < 24; i++)
             {
-                float yaw = start + i * 15f + Lateral(rng, -4f, 4f);
-                options.Add(new Option { yaw = yaw, pl = FitAtYaw(head, yaw, Lateral(rng, 4f, 6f), Lateral(rng, -0.2f, 0.3f), 1.8f, req.scale, 1f) });
+                float yaw = start + i * 15f + RandomRange(rng, -4f, 4f);
+                options.Add(new Option { yaw = yaw, pl = FitAtYaw(head, yaw, RandomRange(rng, 4f, 6f), RandomRange(rng, -0.2f, 0.3f), 1.8f, req.scale, 1f) });
             }
             options.Sort((a, b) => b.pl.Score.CompareTo(a.pl.Score));
             // The minimum separation shrinks as voices are added: 60 degrees for three, 45 for
@@ -255,7 +255,7 @@ namespace TootForTat.Haunting
         /// <summary>
         /// Returns a uniform value in [min, max).
         /// </summary>
-        private static float Lateral(System.Random rng, float min, float max)
+        private static float RandomRange(System.Random rng, float min, float max)
             => min + (float)rng.NextDouble() * (max - min);
 
         /// <summary>A legible angle, then the first of a few tries that fits, else the best scored.</summary>
@@ -269,8 +269,8 @@ namespace TootForTat.Haunting
             for (int attempt = 0; attempt < 24; attempt++)
             {
                 float side = rng.Next(2) == 0 ? -1f : 1f;
-                float yaw = head.eulerAngles.y + side * Lateral(rng, angleMin, angleMax);
-                var pl = FitAtYaw(head, yaw, Lateral(rng, distMin, distMax), Lateral(rng, -heightJitter, heightJitter), relaxedMin, scale, minLength, blastsOnHead);
+                float yaw = head.eulerAngles.y + side * RandomRange(rng, angleMin, angleMax);
+                var pl = FitAtYaw(head, yaw, RandomRange(rng, distMin, distMax), RandomRange(rng, -heightJitter, heightJitter), relaxedMin, scale, minLength, blastsOnHead);
                 if (pl.Fit >= 1f && pl.Length >= 1f && pl.Dist >= distMin - 0.01f) return pl;
                 if (!have || pl.Score > best.Score) { best = pl; have = true; }
             }

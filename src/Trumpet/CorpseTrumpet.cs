@@ -78,11 +78,11 @@ namespace TootForTat.Trumpet
             // the chain could be wired either way round, so go with the one that points out of the head
             if (spine.parent != null)
             {
-                var parent = (spine.position - spine.parent.position).normalized;
+                var fromParent = (spine.position - spine.parent.position).normalized;
                 // If the chosen axis points back towards the bone's parent (negative dot with the
                 // parent-to-neck direction), it is reversed, and the start moves to the far end of
                 // the spring chain when that chain exists.
-                if ((spine.position - spine.parent.position).sqrMagnitude > 1e-6f && Vector3.Dot(fwd, parent) < 0f)
+                if ((spine.position - spine.parent.position).sqrMagnitude > 1e-6f && Vector3.Dot(fwd, fromParent) < 0f)
                 {
                     if (springEnd != null && spring != null) neck = springEnd.position;
                     fwd = -fwd;

@@ -352,10 +352,10 @@ namespace TootForTat.Trumpet
             bool blasting = IsBlasting;
             // While blasting, the stretch multiplier swings between 0.6 and 1.0, and the flare
             // multiplier between 0.7 and 1.0.
-            float shorten = blasting ? 0.8f + 0.2f * Mathf.Sin(t * 6.3f) : 1f;
-            float redden = blasting ? 0.85f + 0.15f * Mathf.Sin(t * 9.7f + 1f) : 1f;
-            float stretch = Plugin.Cfg.BlowShaftStretch.Value * _blow * shorten + ExtraShaft;
-            float flare = 1f + Plugin.Cfg.BlowBellGrow.Value * _blow * redden + ExtraBell;
+            float stretchWaver = blasting ? 0.8f + 0.2f * Mathf.Sin(t * 6.3f) : 1f;
+            float flareWaver = blasting ? 0.85f + 0.15f * Mathf.Sin(t * 9.7f + 1f) : 1f;
+            float stretch = Plugin.Cfg.BlowShaftStretch.Value * _blow * stretchWaver + ExtraShaft;
+            float flare = 1f + Plugin.Cfg.BlowBellGrow.Value * _blow * flareWaver + ExtraBell;
             // Must be set before Apply, which compares it with the last value it applied.
             _deformer.RearScale = LengthFactor; // the part behind the bell scales with the length factor
             // The floors limit how far a negative _blow or negative Extra values can pull the

@@ -42,11 +42,11 @@ namespace TootForTat.Trumpet
 
         public TrumpetDeformer(Transform modelRoot)
         {
-            var meches = modelRoot.GetComponentsInChildren<MeshFilter>(true);
+            var meshes = modelRoot.GetComponentsInChildren<MeshFilter>(true);
 
             // First pass: bounds of the whole model in model space.
             float minX = float.MaxValue, maxX = float.MinValue;
-            foreach (var mf in meches)
+            foreach (var mf in meshes)
             {
                 if (mf.sharedMesh == null) continue;
                 var m = RelativeMatrix(mf.transform, modelRoot);
@@ -113,9 +113,9 @@ namespace TootForTat.Trumpet
             float g = _xMax - L * f;                 // bell's new start
             float k = 1f + du / den;
             // With length 1 and _xMax at 0: den is 0.11 and L is 0.13. Stretch 0.1 and bellScale
-            // 1.5 give k ≈ 1.909, g = -0.156 and ii ≈ -0.366, so the shaft spans 0.21 (0.11 + 0.1)
-            // and the rear shifts back by 0.126.
-            float ii = g - den * k;
+            // 1.5 give k ≈ 1.909, g = -0.156 and shaftStart ≈ -0.366, so the shaft spans 0.21
+            // (0.11 + 0.1) and the rear shifts back by 0.126.
+            float shaftStart = g - den * k;
 
             foreach (var part in _parts)
             {
@@ -136,7 +136,7 @@ namespace TootForTat.Trumpet
                         p.z = _bellAxis.y + (p.z - _bellAxis.y) * s;
                     }
                     else if (p.x >= _x0) x = g - (_x1 - p.x) * k; // shaft: compressed/expanded into the new gap
-                    else x = ii - (_x0 - p.x);                    // rear: shifted along with the shaft
+                    else x = shaftStart - (_x0 - p.x);            // rear: shifted along with the shaft
                     // Everything that lands behind the new bell start, shaft included, is scaled
                     // along x away from g by rear; a rear of 1 leaves it unchanged.
                     if (x < g) x = g - (g - x) * rear;
