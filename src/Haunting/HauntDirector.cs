@@ -98,7 +98,7 @@ namespace TootForTat.Haunting
                 if (r.doomed)
                     SendHaunt(p, r, HauntType.Kill);
                 else if (IsAlone(p))
-                    SendHaunt(p, r, WantsKill(p, r) ? (HauntType?)HauntType.Kill : null);
+                    SendHaunt(p, r, WantsKill(p, r) ? HauntType.Kill : null);
             }
         }
 

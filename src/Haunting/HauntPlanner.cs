@@ -200,9 +200,8 @@ namespace TootForTat.Haunting
         private static void Pick(List<Option> sorted, List<Option> picked, int count, float minSep, float minFit)
         {
             // Greedy by placement score: best fit first, some separation between trumpets, never squeezed.
-            foreach (var option in sorted)
+            foreach (var o in sorted)
             {
-                var o = option;
                 if (picked.Count >= count) break;
                 if (o.pl.Fit < minFit) continue;
                 bool clash = false;
