@@ -10,6 +10,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
@@ -189,7 +190,7 @@ namespace TootForTat
         /// Parsed form of ItemWeights; null means it has not been parsed yet or was invalidated by
         /// a setting change.
         /// </summary>
-        private System.Collections.Generic.Dictionary<string, float> _weights;
+        private Dictionary<string, float> _weights;
 
         /// <summary>
         /// Returns the points per honk for an item name, or 0 when the name is null or not listed.
@@ -212,9 +213,9 @@ namespace TootForTat
         /// horn:0.7', which yields Airhorn 1.0 and Clown horn 0.7. A null text gives an empty
         /// table, so every weight is then 0.
         /// </summary>
-        internal static System.Collections.Generic.Dictionary<string, float> ParseWeights(string raw)
+        internal static Dictionary<string, float> ParseWeights(string raw)
         {
-            var dict = new System.Collections.Generic.Dictionary<string, float>(System.StringComparer.OrdinalIgnoreCase);
+            var dict = new Dictionary<string, float>(System.StringComparer.OrdinalIgnoreCase);
             // Entries are split on commas only. A weight written with a decimal comma, such as
             // 'Clown horn:0,7', becomes 'Clown horn:0', which gives weight 0, and '7', which has
             // no colon and is skipped.

@@ -5,6 +5,7 @@
  * directly by the factory, so they have no message, no record and no events. Polling stops with no
  * keyboard or local player.
  */
+using System.Linq;
 using GameNetcodeStuff;
 using TootForTat.Annoyance;
 using TootForTat.Haunting;
@@ -153,8 +154,7 @@ internal static class DebugKeys
     {
         var round = StartOfRound.Instance;
         // Found by its display name in the round's item list; the first match wins.
-        var item = System.Linq.Enumerable.FirstOrDefault(round.allItemsList.itemsList,
-            i => i != null && i.itemName == itemName);
+        var item = round.allItemsList.itemsList.FirstOrDefault(i => i != null && i.itemName == itemName);
         if (item == null || item.spawnPrefab == null)
         {
             Plugin.Log.LogWarning($"[Debug] Item '{itemName}' not found.");

@@ -10,6 +10,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using GameNetcodeStuff;
 using HarmonyLib;
 using TootForTat.Trumpet;
 using TootForTat.Net;
@@ -293,7 +294,7 @@ internal sealed class PlayerVictim : KillVictim
     /// </summary>
     readonly TrumpetSpawner.Active _a;
 
-    GameNetcodeStuff.PlayerControllerB Target => _a.target;
+    PlayerControllerB Target => _a.target;
 
     public PlayerVictim(TrumpetSpawner.Active a)
     {
@@ -378,16 +379,16 @@ internal sealed class PlayerVictim : KillVictim
     /// Reads and writes the controller's private cameraUp float, the pitch the turn below starts
     /// from and sets.
     /// </summary>
-    static readonly AccessTools.FieldRef<GameNetcodeStuff.PlayerControllerB, float> CameraUp =
-        AccessTools.FieldRefAccess<GameNetcodeStuff.PlayerControllerB, float>("cameraUp");
+    static readonly AccessTools.FieldRef<PlayerControllerB, float> CameraUp =
+        AccessTools.FieldRefAccess<PlayerControllerB, float>("cameraUp");
 
     /// <summary>
     /// Looked up by name. A null lookup is skipped by the ?. at the call.
     /// </summary>
     static readonly System.Reflection.MethodInfo SyncRotation =
-        AccessTools.Method(typeof(GameNetcodeStuff.PlayerControllerB), "UpdatePlayerRotationServerRpc");
+        AccessTools.Method(typeof(PlayerControllerB), "UpdatePlayerRotationServerRpc");
 
-    static IEnumerator TurnToFace(GameNetcodeStuff.PlayerControllerB p, Transform target, float duration)
+    static IEnumerator TurnToFace(PlayerControllerB p, Transform target, float duration)
     {
         var body = p.thisPlayerBody;
         var cam = p.gameplayCamera.transform;
@@ -479,7 +480,7 @@ internal static class TrumpetSpawner
     {
         public TrumpetSpawn msg;
         public TrumpetBehaviour tb;
-        public GameNetcodeStuff.PlayerControllerB target;
+        public PlayerControllerB target;
         public bool isOrigin;
         public System.Random rng;
         /// <summary>

@@ -3,6 +3,7 @@
  * use is counted for the living player holding it. The ship leaving ends the round, and saving
  * while hosting saves the host state. Each one returns quietly when no TootHost exists.
  */
+using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -20,7 +21,7 @@ namespace TootForTat.Patches
             TootHost host = TootHost.Instance;
             // Only the server counts, so clients' ItemActivate calls add nothing here.
             if (nm == null || !nm.IsServer || host == null) return;
-            GameNetcodeStuff.PlayerControllerB player = __instance.playerHeldBy;
+            PlayerControllerB player = __instance.playerHeldBy;
             // Uses by a dead player, with no holder or with no item properties are ignored; the
             // item name tells OnHonk which noisemaker it was.
             if (player == null || player.isPlayerDead || __instance.itemProperties == null) return;
